@@ -282,7 +282,7 @@ namespace RepopSetup
                 if (c is Panel && !pages.Contains((Panel)c)) { c.Invalidate(); }
             }
             // keyboard focus onto the folder box when it appears
-            if (p == PFolder) { tDir.Focus(); } else { bNext.Focus(); }
+            if (p == PFolder) { ActiveControl = tDir; } else { bNext.Focus(); }
         }
 
         void NextClicked()

@@ -46,6 +46,9 @@ namespace RepopSetup.Tests
 
         public void Dispose()
         {
+            // Lets the closed windows of this test leave the display, where they would stand in
+            // the way of another process's keys.
+            Application.DoEvents();
             foreach (string v in Vars) { Environment.SetEnvironmentVariable(v, null); }
             foreach (string key in new[] { @"Software\Repop", @"Software\ClassPinner", Uninstall + "Repop", Uninstall + "ClassPinner" })
             {
@@ -131,13 +134,14 @@ namespace RepopSetup.Tests
         }
 
         // For a window of another process: waits for the window titled title, focuses it (the last
-        // match, a dialog over its owner), presses keys there and gives it time to act.
+        // match, a dialog over its owner), presses keys there and gives it time to act. The pause
+        // before the keys lets a window that has just opened take its focus: keys before that are lost.
         public static void Key(string title, string keys)
         {
             Exec("timeout", "20 xdotool search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync %@");
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
             Exec("xdotool", "key " + keys);
-            Thread.Sleep(1500);
+            Thread.Sleep(1000);
         }
 
         // Ends the Repop running from exe and says how many there were. Started by Setup under Mono,

@@ -15,7 +15,7 @@ namespace RepopSetup.Tests
 {
     // A profile of a test's own: the user's folders point into a temporary folder (Mono reads the XDG
     // variables on each call), and the registry keys that Setup writes are removed at the end, with
-    // Mono's registry folder, ~/.mono, when the profile had none.
+    // ~/.mono, where Mono keeps the registry, when the profile had none.
     sealed class Profile : IDisposable
     {
         public const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";

@@ -570,6 +570,8 @@ namespace RepopSetup
             Info.TryDelete(Path.Combine(dir, "Repop.exe"));
             Info.TryDelete(Path.Combine(dir, "README.md"));
             Info.TryDelete(Path.Combine(dir, "Uninstall.bat"));
+            // Shown before cmd.exe starts, so that its 2 seconds begin as this process ends.
+            MessageBox.Show("Repop was removed from your computer.", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
             try
             {
                 string self = Path.GetFullPath(Application.ExecutablePath);
@@ -585,7 +587,6 @@ namespace RepopSetup
                 Process.Start(psi);
             }
             catch { }
-            MessageBox.Show("Repop was removed from your computer.", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 

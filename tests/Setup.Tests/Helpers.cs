@@ -15,7 +15,7 @@ namespace RepopSetup.Tests
 {
     // A profile of a test's own: the user's folders point into a temporary folder (Mono reads the XDG
     // variables on each call), and the registry keys that Setup writes are removed at the end, with
-    // ~/.mono, where Mono keeps the registry, when the profile had none.
+    // ~/.mono or ~/.mono/registry, where Mono keeps the registry, when the profile had none.
     sealed class Profile : IDisposable
     {
         public const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -24,12 +24,17 @@ namespace RepopSetup.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "repop-test-" + Guid.NewGuid().ToString("N"));
         readonly string[] software;
         readonly string mono = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono");
-        readonly bool hadMono;
+        // The first of ~/.mono and ~/.mono/registry that the tests make, if any.
+        readonly string made;
 
         public Profile()
         {
             Directory.CreateDirectory(Root);
-            hadMono = Directory.Exists(mono);
+            made = new[] { mono, Path.Combine(mono, "registry") }.FirstOrDefault(d => !Directory.Exists(d));
+            // Mono's dialogs keep their places in ~/.mono/mwf_config, written at exit; this points
+            // it into the profile, which is gone by then.
+            typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig+MWFConfigInstance")
+                .GetField("full_file_name", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(Root, "mwf_config"));
             foreach (string v in Vars) { Environment.SetEnvironmentVariable(v, Path.Combine(Root, v)); }
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey("Software"))
             {
@@ -64,7 +69,7 @@ namespace RepopSetup.Tests
                 foreach (string name in k.GetSubKeyNames().Except(software)) { k.DeleteSubKeyTree(name, false); }
             }
             Directory.Delete(Root, true);
-            if (!hadMono) { Directory.Delete(mono, true); }
+            if (made != null) { Directory.Delete(made, true); }
         }
     }
 

@@ -74,6 +74,10 @@ namespace RepopSetup.Tests
                 {
                     UI.Key("Repop Uninstall", "Return");
                     UI.Key("Repop Uninstall", "Return");
+                    // The user takes a while over the last message; nothing deletes the running
+                    // Uninstall.exe meanwhile.
+                    Thread.Sleep(3000);
+                    Assert.True(File.Exists(unExe));
                     UI.Key("Repop Uninstall", "Return");
                     Assert.True(un.WaitForExit(10000));
                 }

@@ -228,7 +228,7 @@ namespace RepopSetup
                     // Steps before the current page are drawn as done. The colours depend on page,
                     // so Go() must invalidate the banner.
                     bool cur = i == page, done = i < page;
-                    Color c = cur ? Color.FromArgb(124, 245, 210) : done ? Color.FromArgb(91, 115, 255) : Color.FromArgb(70, 76, 100);
+                    Color c = cur ? Color.FromArgb(124, 245, 210) : done ? Accent : Color.FromArgb(70, 76, 100);
                     using (SolidBrush b = new SolidBrush(c))
                     {
                         g.FillEllipse(b, px, y + (int)(5 * k), (int)(8 * k), (int)(8 * k));
